@@ -57,11 +57,10 @@ public class ScriptTests
     [Fact]
     public void ColorChangerWithoutRendererOnlyWarns()
     {
-        var console = Console.Out;
-        Console.SetOut(new StringWriter());
+        var (console, written) = (Console.Out, new StringWriter());
+        Console.SetOut(written);
         new GameObject("Empty").AddComponent<ColorChanger>();
         PlayerLoop.RunFrame(1);
-        var written = Console.Out;
         Console.SetOut(console);
         Assert.Contains("No Renderer component found", written.ToString());
         Assert.DoesNotContain("Exception", written.ToString());
