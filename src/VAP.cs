@@ -54,7 +54,7 @@ public class VAP : MonoBehaviour
 	{
 
         pipe = new NamedPipeClientStream("vap_pipe");
-        pipe.Connect();
+        await pipe.ConnectAsync();
 
         byte[] buf = new byte[1024];
 

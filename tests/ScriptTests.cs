@@ -5,7 +5,8 @@ using Xunit;
 /// <summary>The scripts' jobs, through the stand-in's player loop and a real vap_pipe.</summary>
 public class ScriptTests
 {
-    static readonly NamedPipeServerStream pipe = new("vap_pipe");
+    static NamedPipeServerStream pipe;
+    static bool started;
     static readonly byte[] reply = new byte[1];
     static Task<int> read = Task.FromResult(0);
     static readonly GameObject horizon = new("Horizon");
@@ -18,7 +19,8 @@ public class ScriptTests
         (vap.horizon, vap.gridSkybox, vap.redSkybox, vap.greenSkybox, vap.blueSkybox) =
             (horizon, new() { name = "Grid" }, new() { name = "Red" }, new() { name = "Green" }, new() { name = "Blue" });
         var cam = main.AddComponent<Camera>();
-        PlayerLoop.RunFrame(0.016f);
+        started = Task.Run(() => PlayerLoop.RunFrame(0.016f)).Wait(5000);
+        pipe = new("vap_pipe");
         pipe.WaitForConnectionAsync().Wait(5000);
         return cam;
     }
@@ -67,7 +69,7 @@ public class ScriptTests
     }
 
     [Fact]
-    public void VapStartConnectsToThePipe() => Assert.True(pipe.IsConnected);
+    public void VapStartConnectsToThePipe() => Assert.True(started && pipe.IsConnected);
 
     [Fact]
     public void SceneCommands()
