@@ -69,7 +69,7 @@ public class VAP : MonoBehaviour
             }
 
             // Only the first byte is inspected as the command, and a partial read is not retried.
-            await pipe.ReadAsync(buf, 0, 1024);
+            if(await pipe.ReadAsync(buf, 0, 1024) == 0) break;
 
 
             if(buf[0] == '1'){
