@@ -150,4 +150,8 @@ public class VAP : MonoBehaviour
         ReadPipe();
 
     }
+
+    void OnDestroy() {
+        pipe?.Dispose();
+    }
 }
