@@ -13,7 +13,7 @@ public class ColorChanger : MonoBehaviour
     {
         rendererComponent = GetComponent<Renderer>();
 
-                if (rendererComponent == null)
+        if (rendererComponent == null)
         {
             Debug.LogWarning("No Renderer component found on this GameObject. The script ColorChanger needs a Renderer component to function.");
             // Without a Renderer the coroutine would fail on its first color change, so it is
@@ -21,13 +21,13 @@ public class ColorChanger : MonoBehaviour
             return;
         }
 
-                StartCoroutine(ChangeColor());
+        StartCoroutine(ChangeColor());
     }
 
     IEnumerator ChangeColor()
     {
-                // Runs until the object is destroyed or disabled.
-                while (true)
+        // Runs until the object is destroyed or disabled.
+        while (true)
         {
             // Change to white
             rendererComponent.material.color = Color.white;

@@ -42,16 +42,16 @@ public class VAP : MonoBehaviour
         send = true;
         yield return null;
     }
-        public async Task<int> WaitForSend() {
-                // Polls every 100 ms until the coroutine marks the frame as drawn.
-                while(!send){
+    public async Task<int> WaitForSend() {
+        // Polls every 100 ms until the coroutine marks the frame as drawn.
+        while(!send){
             await Task.Delay(100);
         }
 
-                return 1;
+        return 1;
     }
     async void ReadPipe()
-	{
+    {
 
         pipe = new NamedPipeClientStream("vap_pipe");
         await pipe.ConnectAsync();
@@ -59,9 +59,9 @@ public class VAP : MonoBehaviour
         byte[] buf = new byte[1024];
 
         while(true){
-                        // The confirmation for the previous command is written before the next
-                        // read blocks.
-                        if(send){
+            // The confirmation for the previous command is written before the next
+            // read blocks.
+            if(send){
                 byte[] sb = new byte[1];
                 sb[0] = Convert.ToByte('p');
                 pipe.Write(sb, 0, 1);
