@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.IO.Pipes;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
@@ -28,7 +27,7 @@ public class VAP : MonoBehaviour
     /// </summary>
     static volatile bool send = false;
     [DllImport("user32.dll")]
-    static extern bool ShowWindow(System.IntPtr hwnd, int nCmdShow);
+    static extern bool ShowWindow(IntPtr hwnd, int nCmdShow);
 
     [DllImport("user32.dll")]
     static extern IntPtr GetActiveWindow();
@@ -69,7 +68,7 @@ public class VAP : MonoBehaviour
             }
 
             // Only the first byte is inspected as the command, and a partial read is not retried.
-            if(await pipe.ReadAsync(buf, 0, 1024) == 0) break;
+            if(await pipe.ReadAsync(buf, 0, buf.Length) == 0) break;
 
 
             if(buf[0] == '1'){
