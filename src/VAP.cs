@@ -143,7 +143,7 @@ public class VAP : MonoBehaviour
     }
 
     void Start() {
-        // Command 2 minimizes this window, leaving the rendering to continue.
+        // nCmdShow 2 minimizes this window, leaving the rendering to continue.
         ShowWindow(GetActiveWindow(), 2);
         cam = GetComponent<Camera>();
         ReadPipe();
